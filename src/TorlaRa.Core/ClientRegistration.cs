@@ -110,7 +110,7 @@ public static class ClientRegistration
         // Use syntax spans for each configured value; existing comments and layout are
         // preserved because only the command/args tokens are replaced.
         var metadata = new TomlMetadataStore();
-        var settings = TomlSerializer.Deserialize<TomlTable>(original, new() { MetadataStore = metadata }) ?? new TomlTable();
+        var settings = TomlSerializer.Deserialize<TomlTable>(original, new TomlSerializerOptions { MetadataStore = metadata }) ?? new TomlTable();
         TomlTable? servers = settings.TryGetValue("mcp_servers", out var rawServers) ? rawServers as TomlTable ?? throw new ArgumentException("mcp_servers must be a TOML table.") : null;
         if (servers?.ContainsKey("torlara") != true)
         {
@@ -145,13 +145,13 @@ public static class ClientRegistration
         return new(replacements.Count > 0 ? output : null, executable, managedArguments ? arguments : null, managedArguments ? replacements.Count > 0 ? "TorlaRa connected; bundled executable and database updated. Restart the client if needed." : "Bundled executable and database verified." : "Bundled executable verified; custom arguments preserved.");
         void Set(string name, object value)
         {
-            var node = syntax.Tables.SelectMany(table => table.Items).SelectMany(item => item.Key)
-                .Select(key => key.TryGetChild(1, out var next) ? next.AsTokenSyntax()?.Child(0)?.AsSyntaxToken() ?? key : key)
-                .Where(key => key.Parent is KeyValueSyntax keyValue && keyValue.Key?.AsTokenSyntax()?.Child(0)?.AsSyntaxToken()?.ToText() == name)
-                .Select(key => key.Parent).OfType<KeyValueSyntax>().FirstOrDefault(item => item.Ancestors.OfType<TableSyntaxBase>().FirstOrDefault()?.Key?.GetTablePath().Equals("mcp_servers.torlara") == true);
-            if (node?.Value is { } old && old.TryGetSpan(out var start))
-                replacements.Add((start.Offset, start.Length, TomlSerializer.Serialize(value).Trim()));
+            var node = syntax.Tables.Where(table => KeyPath(table.Name) == "mcp_servers.torlara").SelectMany(table => table.Items)
+                .FirstOrDefault(item => KeyPath(item.Key) == name);
+            if (node?.Value is { } old)
+                replacements.Add((old.Span.Offset, old.Span.Length, TomlSerializer.Serialize(value, new TomlSerializerOptions { RootValueHandling = TomlRootValueHandling.WrapInRootKey }).Split('=', 2)[1].Trim()));
         }
+        static string? KeyPath(KeySyntax? key) => key is null ? null : string.Join(".", key.DotKeys.Select(dot => dot.Key).Prepend(key.Key)
+            .Select(part => part is StringValueSyntax text ? text.Value : (part as BareKeySyntax)?.Key?.Text));
     }
 
     public static string? AddToml(string original, string executable)

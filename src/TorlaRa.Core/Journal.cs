@@ -123,7 +123,7 @@ public sealed class Store
         return (long)cmd.ExecuteScalar()!;
     }
 
-    public long SaveClient(long id, string name, string currency, decimal rate, bool archived)
+    public long SaveClient(long id, string name, string currency, decimal rate, bool archived = false)
     {
         name = name.Trim();
         currency = currency.Trim().ToUpperInvariant();
@@ -138,7 +138,7 @@ public sealed class Store
         return (long)cmd.ExecuteScalar()!;
     }
 
-    public long SaveProject(long id, long clientId, string name, decimal? rate, bool billable, bool archived)
+    public long SaveProject(long id, long clientId, string name, decimal? rate, bool billable = true, bool archived = false)
     {
         if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Enter a project name.");
         if (rate is < 0) throw new ArgumentException("The hourly rate cannot be negative.");

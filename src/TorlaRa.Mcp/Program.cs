@@ -2,10 +2,35 @@ using System.ComponentModel;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using TorlaRa.Core;
 
 namespace TorlaRa.Mcp;
+
+// Serves TimeTools over stdio on the database that ClientRegistration names (--database PATH), read-only.
+internal static class Program
+{
+    private static async Task Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(args);
+        var database = builder.Configuration["database"] ?? UserStorage.DatabasePath;
+        UserStorage.Validate(database, readOnly: true);
+        builder.Logging.AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace);
+        builder.Services.AddSingleton(new Store(database, readOnly: true));
+        builder.Services.AddMcpServer().WithStdioServerTransport().WithTools<TimeTools>()
+            .WithRequestFilters(filters => filters.AddCallToolFilter(next => async (request, token) =>
+            {
+                try { return await next(request, token); }
+                catch (ArgumentException error) { throw new McpException(error.Message, error); }
+            }));
+        using var host = builder.Build();
+        using var control = new InstanceControl(() => UpdateShutdown.Request(host.Services.GetRequiredService<IHostApplicationLifetime>()));
+        await host.RunAsync();
+    }
+}
 
 /// <summary>Read-only hours/rate reporting for an AI client using the user's local time zone.</summary>
 [McpServerToolType]

@@ -30,7 +30,7 @@ public partial class App : Application
         try
         {
             var window = new MainWindow(Core.UserStorage.Open());
-            window.Loaded += async (_, _) => await window.ConnectClients();
+            window.Loaded += async (_, _) => await window.ConnectClients(false);
             MainWindow = window;
             window.Show();
             _control = new Core.InstanceControl(() => Dispatcher.BeginInvoke((Action)window.CloseForUpdate));

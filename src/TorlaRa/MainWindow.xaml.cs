@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -48,7 +49,7 @@ public partial class MainWindow: Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { StatusText.Text = "Could not load copy columns: " + ex.Message; }
         foreach (var column in ReportClipboard.Columns)
         {
-            var item = new MenuItem { Header = column.Name, Tag = column.Key, IsCheckable = true, StaysOpenOnClick = true, IsChecked = defaultCopyColumns.Contains(column.Key) };
+            var item = new MenuItem { Header = column.Header, Tag = column.Key, IsCheckable = true, StaysOpenOnClick = true, IsChecked = defaultCopyColumns.Contains(column.Key) };
             item.Click += (_, _) => Try(() => {
                 var selectedColumns = CopyColumnsMenu.Items.Cast<MenuItem>().Where(i => i.IsChecked).Select(i => (string) i.Tag!).ToArray();
                 CopyDataButton.IsEnabled = selectedColumns.Length > 0;
@@ -132,7 +133,7 @@ public partial class MainWindow: Window
         TrackerEmpty.Visibility = closedEntries.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         var today = DateOnly.FromDateTime(DateTime.Now);
         var weekStart = today.AddDays(-(((int) today.DayOfWeek + 6) % 7));
-        WeekTotal.Text = "This week · " + ReportBuilder.Build(entries, weekStart, today).Duration;
+        WeekTotal.Text = "This week · " + ReportBuilder.Build(entries, weekStart, today, "This week").Duration;
         UpdateClock();
         if (FromDate.SelectedDate is not null && ToDate.SelectedDate is not null) RefreshReport();
     }
@@ -147,7 +148,7 @@ public partial class MainWindow: Window
     {
         try
         {
-            var active = _store.Entries(unclosedOnly: true).SingleOrDefault();
+            var active = _store.Entries(runningOnly: true).SingleOrDefault();
             var markerChanged = active?.Id != _running?.Id;
             var dataChanged = ReadDataVersion() != _lastDataVersion;
             if (markerChanged || dataChanged)
@@ -440,7 +441,7 @@ public partial class MainWindow: Window
         if (_closingForUpdate) return;
         try
         {
-            var active = _store.Entries(unclosedOnly: true).SingleOrDefault();
+            var active = _store.Entries(runningOnly: true).SingleOrDefault();
             if (active is null) return;
             var answer = MessageBox.Show(this, "Stop the active timer before exiting?\n\nYes: save and stop. No: keep counting while TorlaRa is closed. Cancel: stay here.", "Active timer", MessageBoxButton.YesNoCancel);
             e.Cancel = answer == MessageBoxResult.Cancel;

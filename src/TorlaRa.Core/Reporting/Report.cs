@@ -1,5 +1,14 @@
 namespace TorlaRa.Core;
 
+public sealed record Client(long Id, string Name, string Currency, decimal Rate, bool Archived);
+
+public sealed record Project(long Id, long ClientId, string Name, string ClientName, string Currency,
+    decimal ClientRate, decimal? RateOverride, bool Billable, bool Archived, bool ClientArchived)
+{
+    public decimal EffectiveRate => RateOverride ?? ClientRate;
+    public string DisplayName => $"{Name} · {ClientName}";
+}
+
 public sealed record TimeEntry(
     long Id,
     long ProjectId,
