@@ -66,7 +66,7 @@ public sealed class InstanceControl : IDisposable
         catch (Exception error) when (error is OperationCanceledException or IOException or TimeoutException) { return false; }
     }
 
-    private static string PipeName(int processId) => $"TorlaRa-Shutdown-{Environment.UserName}-{processId}";
+    private static string PipeName(int processId) => $"TorlaRa-Shutdown-{processId}";
 
     public void Dispose()
     {
