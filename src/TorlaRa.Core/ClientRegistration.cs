@@ -163,7 +163,7 @@ public static class ClientRegistration
             if (servers.ContainsKey("torlara")) return null;
             if (original.Split('\n').Any(line => line.TrimStart().StartsWith("mcp_servers", StringComparison.Ordinal) && line.Contains('='))) throw new ArgumentException("The MCP table uses inline syntax. Add TorlaRa with the client's MCP command.");
         }
-        var addition = TomlSerializer.Serialize(new TomlTable { ["mcp_servers"] = new TomlTable { ["torlara"] = new TomlTable { ["command"] = executable, ["args"] = new TomlArray() } } });
+        var addition = "[mcp_servers.torlara]" + Environment.NewLine + TomlSerializer.Serialize(new TomlTable { ["command"] = executable, ["args"] = new TomlArray() });
         var updated = original.TrimEnd('\r', '\n') + Environment.NewLine + Environment.NewLine + "# TorlaRa local time reports and timer control" + Environment.NewLine + addition;
         TomlSerializer.Deserialize<TomlTable>(updated);
         return updated;

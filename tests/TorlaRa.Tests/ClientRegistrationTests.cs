@@ -39,6 +39,7 @@ public class ClientRegistrationTests
         var codex = Path.Combine(_home, ".codex", "config.toml");
         Directory.CreateDirectory(Path.GetDirectoryName(codex)!);
         Directory.CreateDirectory(Path.Combine(_home, ".grok"));
+        File.WriteAllText(Path.Combine(_home, ".grok", "config.toml"), "[mcp_servers]\n\n[mcp_servers.other]\ncommand = \"other\"\n");
         const string original = "# My settings\nmodel = \"o3\"\n\n[mcp_servers.other]\ncommand = \"other\" # keep me\n";
         File.WriteAllText(codex, original);
 
