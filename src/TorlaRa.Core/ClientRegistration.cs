@@ -31,7 +31,7 @@ public static class ClientRegistration
         List<string> notes = [];
         var openAICodexHome = codexHome ?? Path.Combine(home, ".codex");
         var claudeDesktopDirectory = Path.Combine(applicationData ?? Path.Combine(home, "AppData", "Roaming"), "Claude");
-        foreach (var client in new[] {
+        foreach (var client in new (string Name, string Directory, string ConfigPath, bool Toml)[] {
             ("Codex", openAICodexHome, Path.Combine(openAICodexHome, "config.toml"), true),
             ("Claude Code", Path.Combine(home, ".claude"), Path.Combine(home, ".claude.json"), false),
             ("Claude Desktop", claudeDesktopDirectory, Path.Combine(claudeDesktopDirectory, "claude_desktop_config.json"), false),
@@ -39,27 +39,27 @@ public static class ClientRegistration
             ("Grok Build", Path.Combine(home, ".grok"), Path.Combine(home, ".grok", "config.toml"), true)
         })
         {
-            if (!Directory.Exists(client.Item2) && !File.Exists(client.Item3)) { notes.Add($"{client.Item1}: not detected."); continue; }
+            if (!Directory.Exists(client.Directory) && !File.Exists(client.ConfigPath)) { notes.Add($"{client.Name}: not detected."); continue; }
             try
             {
-                var owned = state[client.Item1] as JsonObject;
-                var isOwned = state.ContainsKey(client.Item1) && (owned is null || SamePath(owned["config_path"]?.GetValue<string>(), client.Item3));
+                var owned = state[client.Name] as JsonObject;
+                var isOwned = state.ContainsKey(client.Name) && (owned is null || SamePath(owned["config_path"]?.GetValue<string>(), client.ConfigPath));
                 var preservedCommand = isOwned ? owned?["command"]?.GetValue<string>() : null;
                 var preservedArguments = isOwned && owned?["args"] is { } ownedArguments ? JsonSerializer.Deserialize<string[]>(ownedArguments) : null;
-                var original = File.Exists(client.Item3) ? File.ReadAllText(client.Item3) : null;
-                var change = client.Item4 ? UpdateToml(original ?? "", executable, arguments, preservedCommand, preservedArguments, !isOwned || retry) : UpdateJson(original ?? "{}", executable, arguments, preservedCommand, preservedArguments, !isOwned || retry, client.Item1 == "Claude Code");
-                if (change.Text is not null) WriteConfig(client.Item3, original, change.Text);
-                state[client.Item1] = new JsonObject {
+                var original = File.Exists(client.ConfigPath) ? File.ReadAllText(client.ConfigPath) : null;
+                var change = client.Toml ? UpdateToml(original ?? "", executable, arguments, preservedCommand, preservedArguments, !isOwned || retry) : UpdateJson(original ?? "{}", executable, arguments, preservedCommand, preservedArguments, !isOwned || retry, client.Name == "Claude Code");
+                if (change.Text is not null) WriteConfig(client.ConfigPath, original, change.Text);
+                state[client.Name] = new JsonObject {
                     ["checked_at"] = DateTimeOffset.UtcNow.ToString("O"),
-                    ["config_path"] = Path.GetFullPath(client.Item3),
+                    ["config_path"] = Path.GetFullPath(client.ConfigPath),
                     ["command"] = change.Command ?? preservedCommand,
                     ["args"] = JsonSerializer.SerializeToNode(change.Arguments ?? preservedArguments),
                     ["server_version"] = change.Command is not null ? serverVersion : owned?["server_version"]?.GetValue<string>()
                 };
                 var needsReconnect = change.Command is not null && owned?["server_version"]?.GetValue<string>() != serverVersion;
-                notes.Add($"{client.Item1}: {change.Status}{(needsReconnect ? $" Server version {serverVersion}; reconnect the client to refresh available tools." : "")}");
+                notes.Add($"{client.Name}: {change.Status}{(needsReconnect ? $" Server version {serverVersion}; reconnect the client to refresh available tools." : "")}");
             }
-            catch (Exception exception) { notes.Add($"{client.Item1}: could not connect — {exception.Message}"); }
+            catch (Exception exception) { notes.Add($"{client.Name}: could not connect — {exception.Message}"); }
         }
         WriteConfig(statePath, previous, state.ToJsonString(new() { WriteIndented = true }), backup: false);
         return notes;

@@ -22,8 +22,8 @@ public static class ExcelExport {
             var types = new XElement(ct + "Types",
                 new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
                 new XElement(ct + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")));
-            foreach (var p in new[]{("workbook.xml","sheet.main"),("worksheets/sheet1.xml","worksheet"),("worksheets/sheet2.xml","worksheet"),("styles.xml","styles")})
-                types.Add(new XElement(ct + "Override", new XAttribute("PartName", "/xl/" + p.Item1), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml." + p.Item2 + "+xml")));
+            foreach (var (part, type) in new[]{("workbook.xml","sheet.main"),("worksheets/sheet1.xml","worksheet"),("worksheets/sheet2.xml","worksheet"),("styles.xml","styles")})
+                types.Add(new XElement(ct + "Override", new XAttribute("PartName", "/xl/" + part), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml." + type + "+xml")));
             types.Add(new XElement(ct + "Override", new XAttribute("PartName", "/xl/drawings/drawing1.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.drawing+xml")));
             for (int i = 1; i <= months.Length; i++) types.Add(new XElement(ct + "Override", new XAttribute("PartName", $"/xl/charts/chart{i}.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.drawingml.chart+xml")));
             Write(zip, "[Content_Types].xml", types);
