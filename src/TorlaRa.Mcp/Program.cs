@@ -130,8 +130,8 @@ public sealed class TimeTools(Store store)
         string grouping = "day", int offset = 0, int limit = 100)
     {
         ValidatePage(offset, limit);
-        var r = Query(period, from, to, clientId, projectId, unbilledOnly);
-        var buckets = r.Days.GroupBy(d => grouping switch
+        var report = Query(period, from, to, clientId, projectId, unbilledOnly);
+        var buckets = report.Days.GroupBy(d => grouping switch
         {
             "day" => d.Day,
             "week" => d.Day.AddDays(-(((int)d.Day.DayOfWeek + 6) % 7)),
@@ -140,22 +140,22 @@ public sealed class TimeTools(Store store)
         }).ToArray();
         return Json(new
         {
-            from = r.From.ToString("yyyy-MM-dd"),
-            to = r.To.ToString("yyyy-MM-dd"),
+            from = report.From.ToString("yyyy-MM-dd"),
+            to = report.To.ToString("yyyy-MM-dd"),
             time_zone = TimeZoneInfo.Local.Id,
-            total_seconds = r.Seconds,
-            duration_hms = r.Duration,
-            decimal_hours = r.Seconds / 3600m,
+            total_seconds = report.Seconds,
+            duration_hms = report.Duration,
+            decimal_hours = report.Seconds / 3600m,
             running_time_included = false,
             unbilled_only = unbilledOnly,
-            totals_by_currency = r.Rows.Where(r => r.Entry.Billable)
+            totals_by_currency = report.Rows.Where(r => r.Entry.Billable)
                 .GroupBy(r => r.Entry.Currency)
                 .Select(g => new { currency = g.Key, amount = g.Sum(r => r.Amount) }),
-            by_project = r.Rows.GroupBy(r => r.Entry.ProjectId)
+            by_project = report.Rows.GroupBy(r => r.Entry.ProjectId)
                 .Select(g => new { project_id = g.Key, client_id = g.First().Entry.ClientId,
                     project = Text(g.First().Entry.ProjectName), client = Text(g.First().Entry.ClientName),
                     total_seconds = g.Sum(r => r.Seconds), decimal_hours = g.Sum(r => r.Seconds) / 3600m }).Take(100),
-            by_project_truncated = r.Rows.Select(r => r.Entry.ProjectId).Distinct().Count() > 100,
+            by_project_truncated = report.Rows.Select(r => r.Entry.ProjectId).Distinct().Count() > 100,
             grouping,
             total_groups = buckets.Length,
             next_offset = offset + limit < buckets.Length ? offset + limit : (int?)null,
@@ -171,13 +171,13 @@ public sealed class TimeTools(Store store)
         long? clientId = null, long? projectId = null, bool unbilledOnly = false, int offset = 0, int limit = 50)
     {
         ValidatePage(offset, limit);
-        var r = Query(period, from, to, clientId, projectId, unbilledOnly);
+        var report = Query(period, from, to, clientId, projectId, unbilledOnly);
         return Json(new
         {
-            from = r.From.ToString("yyyy-MM-dd"), to = r.To.ToString("yyyy-MM-dd"),
-            total = r.Rows.Count,
-            next_offset = offset + limit < r.Rows.Count ? offset + limit : (int?)null,
-            entries = r.Rows.Skip(offset).Take(limit).Select(r => new { r.Entry.Id, r.Entry.ClientId, r.Entry.ProjectId, date = r.DateLabel,
+            from = report.From.ToString("yyyy-MM-dd"), to = report.To.ToString("yyyy-MM-dd"),
+            total = report.Rows.Count,
+            next_offset = offset + limit < report.Rows.Count ? offset + limit : (int?)null,
+            entries = report.Rows.Skip(offset).Take(limit).Select(r => new { r.Entry.Id, r.Entry.ClientId, r.Entry.ProjectId, date = r.DateLabel,
                 client = Text(r.Entry.ClientName), project = Text(r.Entry.ProjectName), description = Text(r.Description),
                 started_at = r.Start, ended_at = r.End,
                 total_seconds = r.Seconds, duration_hms = r.Duration, decimal_hours = r.DecimalHours,
@@ -244,7 +244,7 @@ internal static class UpdateShutdown
         }
     }
 
-    public static void Request(Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime)
+    public static void Request(IHostApplicationLifetime lifetime)
     {
         lock (_lock)
         {
