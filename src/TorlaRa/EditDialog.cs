@@ -15,8 +15,8 @@ internal sealed class EditDialog : Window
   root.Children.Add(new TextBlock{Text=title,FontSize=23,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,18)});
   _fields=new StackPanel(); root.Children.Add(_fields); _error=new TextBlock{Foreground=Brushes.Firebrick,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,12,0,8)}; root.Children.Add(_error);
   var buttons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=System.Windows.HorizontalAlignment.Right};
-  var cancel=new Button{Content="Cancel",IsCancel=true}; buttons.Children.Add(cancel); var save2=new Button{Content="Save",IsDefault=true,Style=(Style)FindResource("Primary")};
-  save2.Click+= (_,_)=>{try{save();DialogResult=true;}catch(Exception ex){_error.Text=ex.Message;}}; buttons.Children.Add(save2); root.Children.Add(buttons);
+  var cancel=new Button{Content="Cancel",IsCancel=true}; buttons.Children.Add(cancel); var saveButton=new Button{Content="Save",IsDefault=true,Style=(Style)FindResource("Primary")};
+  saveButton.Click+= (_,_)=>{try{save();DialogResult=true;}catch(Exception ex){_error.Text=ex.Message;}}; buttons.Children.Add(saveButton); root.Children.Add(buttons);
  }
  public T Field<T>(string label,T control) where T:FrameworkElement { _fields.Children.Add(new TextBlock{Text=label,Margin=new Thickness(0,9,0,6),Foreground=Brushes.DimGray}); _fields.Children.Add(control); System.Windows.Automation.AutomationProperties.SetName(control,label); return control; }
  public void Note(string text)=>_fields.Children.Add(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DimGray,FontSize=12,Margin=new Thickness(0,10,0,4)});

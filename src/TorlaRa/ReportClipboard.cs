@@ -49,12 +49,12 @@ internal static class ReportClipboard
             header = false;
         }
         html.Append("</table>");
-        var header2 = string.Format(CultureInfo.InvariantCulture, "Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n", 0, 0, 0, 0).Length;
-        var start = header2 + Encoding.UTF8.GetByteCount("<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->");
+        var headerLength = string.Format(CultureInfo.InvariantCulture, "Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n", 0, 0, 0, 0).Length;
+        var start = headerLength + Encoding.UTF8.GetByteCount("<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->");
         var tableEnd = start + Encoding.UTF8.GetByteCount(html.ToString());
         var end = tableEnd + Encoding.UTF8.GetByteCount("<!--EndFragment--></body></html>");
         var clip = new DataObject();
-        clip.SetData(DataFormats.Html, string.Format(CultureInfo.InvariantCulture, "Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n", header2, end, start, tableEnd)
+        clip.SetData(DataFormats.Html, string.Format(CultureInfo.InvariantCulture, "Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n", headerLength, end, start, tableEnd)
             + "<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->" + html + "<!--EndFragment--></body></html>", false);
         clip.SetData(DataFormats.UnicodeText, text.ToString(), false);
         return clip;

@@ -16,19 +16,19 @@ static class SmokeTest
 {
     public static void Run(string directory)
     {
-        const int projectRateHours = 150;
+        const int designRate = 150;
         Directory.CreateDirectory(directory);
         var store = new Store(Path.Combine(directory, "smoke-" + Guid.NewGuid().ToString("N") + ".sqlite"));
         long client = store.SaveClient(0, "Northwind Studio", "USD", 125);
         long project = store.SaveProject(0, client, "Website maintenance", null);
-        long design = store.SaveProject(0, client, "Product design", projectRateHours);
+        long design = store.SaveProject(0, client, "Product design", designRate);
         var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
         for (int i = 1; i <= 24; i++)
         {
             var day = month.AddDays(i - 1);
             if (day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday || i % 3 == 0) continue;
             DateTimeOffset begin = TimeFormat.ParseLocal(day, "09:15:00");
-            store.SaveEntry(0, i % 4 == 0 ? design : project, i % 4 == 0 ? "Design review" : "Maintenance and client feedback", begin, begin.AddSeconds(3600 + i * 197), i % 4 == 0 ? 150 : 125, true, false);
+            store.SaveEntry(0, i % 4 == 0 ? design : project, i % 4 == 0 ? "Design review" : "Maintenance and client feedback", begin, begin.AddSeconds(3600 + i * 197), i % 4 == 0 ? designRate : 125, true, false);
         }
         store.Start(project, "Checking timer recovery", TimeFormat.Now.AddSeconds(-125));
         var window = new MainWindow(new Store(store.Path)) { ShowActivated = false };
@@ -86,9 +86,9 @@ static class SmokeTest
         window.ReportsNav.IsChecked = true;
         window.UpdateLayout();
         if (window.Chart.Report?.Seconds <= 0) throw new Exception("Report not populated.");
-        var external_store = new Store(store.Path);
+        var externalStore = new Store(store.Path);
         DateTimeOffset externalStart = TimeFormat.ParseLocal(month, "13:00:00");
-        long manualId = external_store.SaveEntry(0, project, "Imported historical time", externalStart, externalStart.AddSeconds(2894), 125, true, false);
+        long manualId = externalStore.SaveEntry(0, project, "Imported historical time", externalStart, externalStart.AddSeconds(2894), 125, true, false);
         window.SynchronizeTimer();
         if (!((ListCollectionView)window.EntriesGrid.ItemsSource).Cast<TimeEntry>().Any(e => e.Id == manualId) || !window.Chart.Report.Rows.Any(r => r.Entry.Id == manualId && r.Seconds == 2894))
             throw new Exception("UI tracker or report missed an external historical addition.");
@@ -173,17 +173,17 @@ static class SmokeTest
         foreach (string preset in new[] { "This month", "This quarter", "This year" })
         {
             window.RangePreset.SelectedItem = preset;
-            var original_from = window.FromDate.SelectedDate!.Value;
-            var original_to = window.ToDate.SelectedDate!.Value;
+            var originalFrom = window.FromDate.SelectedDate!.Value;
+            var originalTo = window.ToDate.SelectedDate!.Value;
             int normalMonths = preset == "This month" ? 1 : preset == "This quarter" ? 3 : 12;
             window.PreviousRangeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             window.PreviousRangeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            if (window.FromDate.SelectedDate != original_from.AddMonths(-normalMonths * 2)
-                || window.ToDate.SelectedDate != original_from.AddMonths(-normalMonths).AddDays(-1))
+            if (window.FromDate.SelectedDate != originalFrom.AddMonths(-normalMonths * 2)
+                || window.ToDate.SelectedDate != originalFrom.AddMonths(-normalMonths).AddDays(-1))
                 throw new Exception("Repeated calendar navigation drifted.");
             window.NextRangeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             window.NextRangeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            if (window.FromDate.SelectedDate != original_from || window.ToDate.SelectedDate != original_to)
+            if (window.FromDate.SelectedDate != originalFrom || window.ToDate.SelectedDate != originalTo)
                 throw new Exception("Calendar range did not return to original.");
         }
         var connections = new ConnectionsDialog(window, new[] {
@@ -208,11 +208,11 @@ static class SmokeTest
         {
             var edit = new EditDialog(window, "Installer edit fixture", delegate { }) { ShowActivated = false };
             edit.Show();
-            var shutdown_timeout = Stopwatch.StartNew();
+            var shutdownTimeout = Stopwatch.StartNew();
             using (InstanceControl.CreateUpdateGate())
             {
                 var request = Task.Run(delegate { return InstanceControl.RequestShutdown(Process.GetCurrentProcess(), true, 1500); });
-                while ((!request.IsCompleted || !window.StatusText.Text.StartsWith("Finish or cancel")) && shutdown_timeout.Elapsed < TimeSpan.FromSeconds(5))
+                while ((!request.IsCompleted || !window.StatusText.Text.StartsWith("Finish or cancel")) && shutdownTimeout.Elapsed < TimeSpan.FromSeconds(5))
                 {
                     window.Dispatcher.Invoke(delegate { }, DispatcherPriority.ApplicationIdle);
                     Thread.Sleep(10);
@@ -226,8 +226,8 @@ static class SmokeTest
             using (InstanceControl.CreateUpdateGate())
             {
                 var shutdown = Task.Run(delegate { return InstanceControl.RequestShutdown(Process.GetCurrentProcess(), true, 1500); });
-                shutdown_timeout.Restart();
-                while ((!closed || !shutdown.IsCompleted) && shutdown_timeout.Elapsed < TimeSpan.FromSeconds(5))
+                shutdownTimeout.Restart();
+                while ((!closed || !shutdown.IsCompleted) && shutdownTimeout.Elapsed < TimeSpan.FromSeconds(5))
                 {
                     window.Dispatcher.Invoke(delegate { }, DispatcherPriority.ApplicationIdle);
                     Thread.Sleep(10);
@@ -254,9 +254,9 @@ static class SmokeTest
             throw new Exception("Copy arrow did not open a persistent column checklist.");
         window.CopyColumnsMenu.IsOpen = false;
         var rows = window.ReportGrid.Items.Cast<ReportRow>().ToArray();
-        var unsafe_row = rows[0] with { Entry = rows[0].Entry with {
+        var unsafeRow = rows[0] with { Entry = rows[0].Entry with {
             Description = "München & <review> \"quoted\" 🚀\tvalue\r\nSecond line" } };
-        var clipboard = ReportClipboard.Create(new[] { unsafe_row }, new[] { "Date", "Description", "Duration" });
+        var clipboard = ReportClipboard.Create(new[] { unsafeRow }, new[] { "Date", "Description", "Duration" });
         string html = (string)clipboard.GetData(DataFormats.Html)!;
         byte[] utf8 = Encoding.UTF8.GetBytes(html);
         var offsetText = html[..html.IndexOf("<html>", StringComparison.Ordinal)]
