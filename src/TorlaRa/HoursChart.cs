@@ -20,7 +20,7 @@ public sealed class HoursChart : FrameworkElement
         if(_report==null || ActualWidth<100) return; var months=_report.Days.GroupBy(d=>(d.Day.Year,d.Day.Month)).ToArray();
         var dark=new SolidColorBrush(Color.FromRgb(36,56,70)); var muted=new SolidColorBrush(Color.FromRgb(112,132,145)); var accent=new SolidColorBrush(Color.FromRgb(0,159,154)); var line=new Pen(new SolidColorBrush(Color.FromRgb(230,237,241)),1);
         double dpi=VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        for(int m=0;m<months.Length;m++){ var days=months[m].ToArray(); double y0=m*245; draw(days[0].Day.ToString("MMMM yyyy")+" · "+TorlaRa.Core.TimeFormat.Duration(days.Sum(d=>d.Seconds)),x:56,y:y0+16,14,dark);
+        for(int m=0;m<months.Length;m++){ var days=months[m].ToArray(); double y0=m*245; draw(days[0].Day.ToString("MMMM yyyy")+" · "+TimeFormat.Duration(days.Sum(d=>d.Seconds)),x:56,y:y0+16,14,dark);
           double chartTop=y0+48; double chartBottom=chartTop+145; double left=56; double width=ActualWidth-56-24; double max=Math.Max(1,Math.Ceiling((double)days.Max(d=>d.Hours))); double bw=width/days.Length;
           for(int i=0;i<=4;i++){double gy=chartBottom-145*i/4; context.DrawLine(line,new Point(left,gy),new Point(left+width,gy)); draw($"{max*i/4:0.#}h",x:8,y:gy-9,11,muted);}
           for(int i=0;i<days.Length;i++){double h=(double)days[i].Hours/max*145; double x=left+i*bw+bw*.13; var r=new Rect(x,chartBottom-Math.Max(h,2),bw*.74,Math.Max(h,2)); context.DrawRectangle(days[i].Seconds==0?new SolidColorBrush(Color.FromRgb(204,219,227)):accent,null,r); _bars.Add((new Rect(x,chartTop,bw*.74,167),days[i].Day)); if(bw>=19||i%3==0) draw(days[i].Day.Day.ToString(),x:x+1,y:chartBottom+7,11,muted);}
@@ -33,7 +33,7 @@ public sealed class HoursChart : FrameworkElement
         var (Bounds,Day)=_bars.FirstOrDefault(b=>b.Bounds.Contains(e.GetPosition(this)));
         Cursor=Bounds.IsEmpty||Bounds.Width==0?Cursors.Arrow:Cursors.Hand;
         var day=_report?.Days.FirstOrDefault(d=>d.Day==Day);
-        ToolTip=day is null?null:$"{day.Day:ddd, MMM d}: {TorlaRa.Core.TimeFormat.Duration(day.Seconds)} ({day.Hours:0.######} hours)";
+        ToolTip=day is null?null:$"{day.Day:ddd, MMM d}: {TimeFormat.Duration(day.Seconds)} ({day.Hours:0.######} hours)";
     }
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e){ base.OnMouseLeftButtonUp(e); var (Bounds,Day)=_bars.FirstOrDefault(b=>b.Bounds.Contains(e.GetPosition(this))); if(Bounds.Width>0)DayClicked?.Invoke(Day); }
     public static void SavePng(Report report,string path)

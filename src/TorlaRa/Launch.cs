@@ -24,7 +24,7 @@ public partial class App : Application
         _instance = new SingleInstance("Local\\TorlaRa-" + Environment.UserName, () =>
         {
             if (!Dispatcher.HasShutdownStarted)
-                Dispatcher.BeginInvoke((Action)(() => (MainWindow as MainWindow)?.Restore()));
+                Dispatcher.BeginInvoke(() => (MainWindow as MainWindow)?.Restore());
         });
         if (!_instance.IsFirst) { Shutdown(); return; }
         try
@@ -33,7 +33,7 @@ public partial class App : Application
             window.Loaded += async (_, _) => await window.ConnectClients(false);
             MainWindow = window;
             window.Show();
-            _control = new Core.InstanceControl(() => Dispatcher.BeginInvoke((Action)window.CloseForUpdate));
+            _control = new Core.InstanceControl(() => Dispatcher.BeginInvoke(window.CloseForUpdate));
             if (Core.InstanceControl.UpdateInProgress) window.CloseForUpdate();
         }
         catch (Exception error)

@@ -23,12 +23,12 @@ public partial class MainWindow: Window
     private int _rangeMonths;
     private sealed class DayTotalConverter: IValueConverter
     {
-        private System.Collections.Generic.Dictionary<string, long> totals;
-        public DayTotalConverter(System.Collections.Generic.Dictionary<string, long> totals) { this.totals = totals; }
+        private Dictionary<string, long> totals;
+        public DayTotalConverter(Dictionary<string, long> totals) { this.totals = totals; }
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => $"{value}    ·    {TimeFormat.Duration(totals[(string) value])}";
 
-        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new System.NotSupportedException();
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
     }
     private long _lastDataVersion;
     private readonly SqliteConnection _changeMonitor;
@@ -113,7 +113,7 @@ public partial class MainWindow: Window
         _running = entries.SingleOrDefault(e => e.End is null);
 
         TimerProject.ItemsSource = projects.Where(p => (!p.Archived && !p.ClientArchived) || p.Id == _running?.ProjectId).ToArray();
-        TimerProject.SelectedItem = ((System.Collections.Generic.IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault(p => p.Id == (_running?.ProjectId ?? selectedTimer)) ?? ((System.Collections.Generic.IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault();
+        TimerProject.SelectedItem = ((IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault(p => p.Id == (_running?.ProjectId ?? selectedTimer)) ?? ((IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault();
         if (_running is not null) DescriptionBox.Text = _running.Description;
         DescriptionBox.IsEnabled = TimerProject.IsEnabled = _running is null;
         TimerButton.Content = _running is null ? "START" : "STOP";
@@ -121,7 +121,7 @@ public partial class MainWindow: Window
         ProjectsGrid.ItemsSource = projects;
         _changingFilters = true;
         ClientFilter.ItemsSource = new[] { new Client(0, "All clients", "", 0, false) }.Concat(clients).ToArray();
-        ClientFilter.SelectedItem = ((System.Collections.Generic.IEnumerable<Client>) ClientFilter.ItemsSource).FirstOrDefault(c => c.Id == clientFilter) ?? ((System.Collections.Generic.IEnumerable<Client>) ClientFilter.ItemsSource).First();
+        ClientFilter.SelectedItem = ((IEnumerable<Client>) ClientFilter.ItemsSource).FirstOrDefault(c => c.Id == clientFilter) ?? ((IEnumerable<Client>) ClientFilter.ItemsSource).First();
         SetProjectFilter(projectFilter);
         _changingFilters = false;
 
@@ -209,7 +209,7 @@ public partial class MainWindow: Window
             Refresh();
         }
         var id = EditDialog.Project(this, _store);
-        if (id is not null) { Refresh(); TimerProject.SelectedItem = ((System.Collections.Generic.IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault(p => p.Id == id); StatusText.Text = "Project saved."; }
+        if (id is not null) { Refresh(); TimerProject.SelectedItem = ((IEnumerable<Project>) TimerProject.ItemsSource).FirstOrDefault(p => p.Id == id); StatusText.Text = "Project saved."; }
     });
 
     private void EditProjectClick(object sender, RoutedEventArgs e) => Try(() =>

@@ -296,7 +296,7 @@ static class SmokeTest
         try
         {
             window.ReportGrid.ItemsSource = rows.Where(r => r.Day == rows[0].Day).ToArray();
-            window.ReportGrid.Items.SortDescriptions.Add(new SortDescription("Description", System.ComponentModel.ListSortDirection.Ascending));
+            window.ReportGrid.Items.SortDescriptions.Add(new SortDescription("Description", ListSortDirection.Ascending));
             var displayed = window.ReportGrid.Items.Cast<ReportRow>().ToArray();
             window.CopyDataButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             var expected = ReportClipboard.Create(displayed, new[] { "Description", "Duration" });
@@ -316,7 +316,7 @@ static class SmokeTest
 
     static void Capture(Window window, string path)
     {
-        window.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        window.Dispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
         window.UpdateLayout();
         var target = (FrameworkElement)window.Content;
         var bitmap = new RenderTargetBitmap((int)target.ActualWidth, (int)target.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
